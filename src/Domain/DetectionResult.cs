@@ -1,0 +1,19 @@
+/*
+ * Collects what detection found for one TargetApp. HasTraces is true when the status is anything
+ * but NotInstalled, or when any of the path, registry key or service lists is non-empty.
+ */
+namespace Synolin.Uninstaller.Domain;
+
+public class DetectionResult
+{
+    public TargetApp App { get; set; } = null!;
+    public DetectionStatus Status { get; set; }
+    public List<string> Registrations { get; } = [];
+    public List<string> PreservedProfiles { get; } = [];
+    public List<string> FoundPaths { get; } = [];
+    public List<string> FoundRegistryKeys { get; } = [];
+    public List<string> FoundServices { get; } = [];
+    public string? UninstallerPath { get; set; }
+    public bool SettingsRequired { get; set; }
+    public bool HasTraces => Status != DetectionStatus.NotInstalled || FoundPaths.Count > 0 || FoundRegistryKeys.Count > 0 || FoundServices.Count > 0;
+}
