@@ -43,7 +43,7 @@ public class AppxPackageRepository(IProcessRunner processRunner, IFileSystemMana
         var result = await _processRunner.RunAsync(
             "powershell.exe",
             "-NoProfile -NonInteractive -EncodedCommand " + encodedCommand,
-            captureOutput: false,
+            runAsAdmin: false,
             timeoutMs: 30_000,
             ct);
 
@@ -145,7 +145,7 @@ public class AppxPackageRepository(IProcessRunner processRunner, IFileSystemMana
         var result = await _processRunner.RunAsync(
             "powershell.exe",
             "-NoProfile -NonInteractive -EncodedCommand " + encodedCommand,
-            captureOutput: false,
+            runAsAdmin: false,
             timeoutMs: 45_000,
             ct);
 
@@ -221,7 +221,7 @@ public class AppxPackageRepository(IProcessRunner processRunner, IFileSystemMana
         // Archives on the thread pool under a new GUID in "N" form (32 hex digits, no hyphens);
         // exceptions from Archive reach the caller.
         await Task.Run(() => new RecoveryVault().Archive(
-            Guid.NewGuid().ToString("N"), package.DisplayName, data, owned: true, 0));
+            Guid.NewGuid().ToString("N"), package.DisplayName, data, folder: true, 0));
         return true;
     }
 

@@ -35,7 +35,7 @@ internal static class ProductIcons
     public static Dictionary<TargetApp, ImageSource> Installed()
     {
         var result = new Dictionary<TargetApp, ImageSource>();
-        foreach (var program in new InstalledProgramsRepository().LoadAll(includeWindowsInstaller: false, includeSystemComponents: false))
+        foreach (var program in new InstalledProgramsRepository().LoadAll(includeSystem: false))
         {
             TargetApp? app = ProductIdentity.Registered(program.DisplayName) ?? ProductIdentity.Folder(program.DisplayName);
             // An app that already has an icon is skipped, so the first installed program that
@@ -43,7 +43,7 @@ internal static class ProductIcons
             if (app == null || result.ContainsKey(app.Value)) continue;
             try
             {
-                string? src = ShellIconExtractor.ParseIconLocation(program.DisplayIconRaw).path;
+                string? src = ShellIconExtractor.ParseIconLocation(program.DisplayIconRaw).Path;
                 // src[1] != ':' rules out UNC paths, which are fully qualified but have no drive
                 // letter. For "C:\App\a.exe", src[..3] is "C:\".
                 if (src is null || !Path.IsPathFullyQualified(src) || src[1] != ':') continue;

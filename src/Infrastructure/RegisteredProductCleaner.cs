@@ -26,15 +26,15 @@ internal class RegisteredProductCleaner(
     public bool SupportsPreventReinstall => false;
 
     /// <summary>
-    /// Loads entries including updates and entries without a display name, then drops system
-    /// components and names that map to another target. For one target, legacy registrations are
+    /// Loads entries including system components and updates, then drops system components and
+    /// names that map to another target. For one target, legacy registrations are
     /// appended. DistinctBy keeps the first row for each key path, ignoring case, so a legacy row
     /// that repeats a repository key is dropped.
     /// </summary>
     protected virtual InstalledProgram[] Inventory()
     {
         IEnumerable<InstalledProgram> rows = new InstalledProgramsRepository()
-            .LoadAll(includeUpdates: true, includeNoDisplayName: true)
+            .LoadAll(includeSystem: true)
             .Where(p => !p.IsSystemComponent && ProductIdentity.Registered(p.DisplayName) == mk);
         if (mk == TargetApp.CocCoc)
             rows = rows.Concat(CocCocInventory.LegacyRegistrations());

@@ -140,12 +140,12 @@ public partial class ForcedUninstallDialogViewModel : ObservableObject
         }
 
         return new ForcedUninstallInput(
-            DisplayName: appName,
+            AppName: appName,
             Publisher: Publisher.Trim(),
-            InstallLocation: installFolder,
+            TargetPath: installFolder,
             RunEmbeddedUninstaller: HasEmbeddedUninstaller && RunEmbeddedUninstaller,
             EmbeddedUninstallerPath: EmbeddedUninstallerPath,
-            ScanScope: (Domain.DeepScan.ScanScope)ScopeIndex);
+            Scope: (Domain.DeepScan.ScanScope)ScopeIndex);
     }
 
     private void InspectTargetPath(string rawPath)

@@ -15,7 +15,7 @@ public interface IUninstallerDialogService
     void ShowQuickQueue(QuickQueueViewModel queue);
     bool Confirm(string title, string message, bool isDanger = false);
     void ShowInfo(string title, string message);
-    Task<IReadOnlyList<LeftoverItem>> ShowLeftoverScanDialogAsync(string appName, IReadOnlyList<LeftoverItem> items);
+    Task<IReadOnlyList<LeftoverItem>?> ShowLeftoverScanDialogAsync(string appName, IReadOnlyList<LeftoverItem> items);
     ForcedUninstallInput? ShowForcedUninstallDialog(InstalledProgram? program = null);
     DeepUninstallOptions? ShowDeepUninstallOptions(IReadOnlyList<string> applicationNames);
     string? PickFolder(string title);

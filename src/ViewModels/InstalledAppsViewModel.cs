@@ -904,7 +904,7 @@ namespace Synolin.Uninstaller.ViewModels
             // The exit code is classified before verification, so cancel, restart-required and
             // failure states each go to a matching queue state without polling the registry.
             var state = RemovalPolicy.Classify(result.ExitCode, result.TimedOut, command.Command.IsMsi);
-            if (state != RemovalState.Completed)
+            if (state != RemovalState.Verify)
             {
                 row.Detail = $"Mã {result.ExitCode} · {result.Error}";
                 _log($"{app.DisplayName} · {row.Detail}");
@@ -960,7 +960,7 @@ namespace Synolin.Uninstaller.ViewModels
         private async Task<bool> VerifyExitAsync(InstalledProgram program, ProcessResult result, bool msi)
         {
             var state = RemovalPolicy.Classify(result.ExitCode, result.TimedOut, msi);
-            if (state == RemovalState.Completed)
+            if (state == RemovalState.Verify)
             {
                 // Without a registry subkey there is nothing to confirm the program disappeared,
                 // so the removal counts as unverified.

@@ -200,7 +200,7 @@ public partial class MainViewModel : ObservableObject
 
         Overview = new StorageOverviewViewModel(new StorageInventoryRepository(programsRepository, storeAppsRepository));
         SystemApps = new SystemAppsViewModel(programsRepository, storeAppsRepository);
-        // The same class is built twice. With wpsOnly true it serves the Office page, and with
+        // The same class is built twice. With officeOnly true it serves the Office page, and with
         // false it serves the Security page.
         SpecializedCleaners = new SpecializedCleanersViewModel(
             processRunner,
@@ -211,7 +211,7 @@ public partial class MainViewModel : ObservableObject
             dialogService,
             Log,
             UpdateStatus,
-            wpsOnly: true);
+            officeOnly: true);
         SecurityCleaners = new SpecializedCleanersViewModel(
             processRunner,
             registryManager,
@@ -221,7 +221,7 @@ public partial class MainViewModel : ObservableObject
             dialogService,
             Log,
             UpdateStatus,
-            wpsOnly: false);
+            officeOnly: false);
         var startupRepository = new StartupRepository(registryManager, fileSystemManager);
         InstalledApps = new InstalledAppsViewModel(
             programsRepository,

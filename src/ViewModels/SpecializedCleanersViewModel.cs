@@ -555,6 +555,58 @@ public partial class SpecializedCleanersViewModel : ObservableObject
         return SupportsVolumeScan ? RunScanAsync(full: true, cancellation: token) : Task.CompletedTask;
     }
 
+    /// <summary>
+    /// Detects every item in order. A full scan first walks the drives for product folders and
+    /// hands each item its matches as VolumePaths. StopScan and the caller's token both end it.
+    /// </summary>
+    private async Task RunScanAsync(bool full, CancellationToken cancellation)
+    {
+        if (IsBusy) return;
+        using var scan = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
+        _activeScan = scan;
+        IsBusy = true;
+        IsScanning = true;
+        ScanningVolumes = full;
+        ScanProgress = 0;
+        ErrorMessage = string.Empty;
+        _setStatus(full ? "Đang quét các ổ đĩa..." : "Đang kiểm tra...");
+        try
+        {
+            if (full)
+            {
+                var progress = new Progress<string>(text => VolumeStatus = text);
+                var result = await Task.Run(() => ProductVolumeScanner.Scan(ProductVolumeScanner.Roots(), scan.Token, progress), scan.Token);
+                foreach (var app in Apps)
+                    app.VolumePaths = result.Matches.GetValueOrDefault(app.AppType) ?? [];
+                VolumeStatus = string.Join(" · ", result.Volumes.Select(volume => $"{volume.Root} {volume.Visited:N0} thư mục, bỏ qua {volume.Skipped:N0}"));
+            }
+            for (var index = 0; index < Apps.Count; index++)
+            {
+                scan.Token.ThrowIfCancellationRequested();
+                var app = Apps[index];
+                app.IsBusy = true;
+                try { await DetectAsync(app); }
+                catch (Exception ex) { ErrorMessage = $"{app.DisplayName}: {ex.Message}"; _log(ErrorMessage); }
+                finally { app.IsBusy = false; }
+                ScanProgress = (index + 1) * 100 / Apps.Count;
+            }
+            _scannedOnce = true;
+            _setStatus("Kiểm tra hoàn tất");
+        }
+        catch (OperationCanceledException)
+        {
+            _setStatus("Đã dừng quét");
+        }
+        finally
+        {
+            _activeScan = null;
+            IsScanning = false;
+            ScanningVolumes = false;
+            IsBusy = false;
+            NotifyStatsChanged();
+        }
+    }
+
     [ObservableProperty]
     private bool _isScanning;
 

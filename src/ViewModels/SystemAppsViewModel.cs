@@ -70,7 +70,7 @@ public partial class SystemAppsViewModel(InstalledProgramsRepository programs, A
         {
             // LoadAll is synchronous, so it runs on the thread pool to overlap the PowerShell
             // package query.
-            var classicTask = Task.Run(() => _programs.LoadAll(includeSystemComponents: true, includeUpdates: false));
+            var classicTask = Task.Run(() => _programs.LoadAll(includeSystem: true));
             var packagesTask = _packages.LoadPackagesAsync(includeSystem: true);
             await Task.WhenAll(classicTask, packagesTask);
 

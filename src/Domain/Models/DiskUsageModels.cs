@@ -49,7 +49,7 @@ public sealed class DiskRules
 		if (folder.Equals(Temp, StringComparison.OrdinalIgnoreCase)) return "Tệp tạm";
 		if (folder.Equals(_windows, StringComparison.OrdinalIgnoreCase)) return "Windows";
 		if (n == "$recycle.bin") return "Thùng rác";
-		if (n == "felixuninstaller.recovery") return "Kho khôi phục";
+		if (n == "synolinuninstaller.recovery") return "Kho khôi phục";
 		if (n is "steamapps" or "xboxgames" or "riot games" or "epic games") return "Trò chơi";
 		if (n is "cache" or "gpucache" or "code cache" or "shadercache") return "Bộ nhớ đệm";
 		if (parent is "Trò chơi" or "Bộ nhớ đệm") return parent;
