@@ -3,6 +3,7 @@
  * and, when there is one, returns a drawing that is built once per key and cached for later calls.
  */
 using System.Collections.Concurrent;
+using System.Windows;
 using System.Windows.Media;
 using Synolin.Uninstaller.Domain.Models;
 
