@@ -96,13 +96,13 @@ public class LeftoverScannerEngine
             {
                 // Shortcuts, Run values, services and tasks are always dropped. A registry key is
                 // dropped only when it is the program's own subkey. A directory is dropped only
-                // when IsSubPathOf places it under the install folder.
+                // when it is the install folder or IsSubPathOf places it under that folder.
                 var owned = item.Kind == LeftoverKind.Shortcut ||
                     item.Kind is LeftoverKind.RegistryValue or LeftoverKind.Service or LeftoverKind.ScheduledTask ||
                     (item.RegistrySubKey.Length > 0 &&
                         item.RegistrySubKey.Equals(program.RegistrySubKey, StringComparison.OrdinalIgnoreCase)) ||
-                    (item.Kind == LeftoverKind.Directory &&
-                        SafePathPolicy.IsSubPathOf(item.PathOrKey, normalizedInstallLoc));
+                    (item.Kind == LeftoverKind.Directory && (item.PathOrKey.Equals(normalizedInstallLoc, StringComparison.OrdinalIgnoreCase) ||
+                        SafePathPolicy.IsSubPathOf(item.PathOrKey, normalizedInstallLoc)));
                 if (owned)
                 {
                     return;
