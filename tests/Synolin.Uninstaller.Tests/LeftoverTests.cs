@@ -73,6 +73,13 @@ public class LeftoverTests
         Assert.Equal(new[] { $"High Directory ~{s}Program Files{s}Abcd Viewer", $"High Shortcut ~{s}Abcd Viewer.lnk", $"High Shortcut ~{s}Tool.lnk", $@"High RegistryKey HKCU\{Own}" },
             Found(new LeftoverScannerEngine(machine).Scan(program, ScanScope.Basic), machine.Root));
 
+        Assert.Equal(new[]
+        {
+            $"High Directory ~{s}Local{s}Abcd Viewer", $"High Directory ~{s}Program Files{s}Abcd Viewer",
+            $"High Directory ~{s}Roaming{s}Acme{s}Abcd Viewer", $"High Shortcut ~{s}Abcd Viewer.lnk", $"High Shortcut ~{s}Tool.lnk",
+            $@"High RegistryKey HKCU\{Own}", @"High RegistryKey HKLM\SOFTWARE\Acme\Abcd Viewer",
+        }, Found(new LeftoverScannerEngine(machine).Scan(program, ScanScope.Extended), machine.Root));
+
         Assert.Equal(new[] { $"Medium Directory ~{s}Local{s}Abcd Viewer", $"Medium Directory ~{s}ProgramData{s}Abcd Viewer Plugins", $"Medium Directory ~{s}Roaming{s}Acme{s}Abcd Viewer", @"Medium RegistryKey HKLM\SOFTWARE\Acme\Abcd Viewer" },
             Found(new LeftoverScannerEngine(machine).Scan(program, ScanScope.Deep, protectInstalled: true), machine.Root));
 

@@ -46,8 +46,8 @@ public class LeftoverScannerEngine
     }
 
     /// <summary>
-    /// scope gates the broad sources: root folder search and registry pattern search need Deep or a
-    /// higher-ordered scope, while catalog caches, substring folder matches, Run values, services
+    /// scope gates the broad sources: root folder search and registry pattern search need Extended or
+    /// Deep, while catalog caches, substring folder matches, Run values, services
     /// and tasks need exactly Deep. The install folder, shortcuts and the program's own registry
     /// key are checked at any scope. protectInstalled is for a program that is still present:
     /// catalog caches, shortcuts, Run values, services and tasks are not gathered, and AddIfMissing
@@ -194,7 +194,7 @@ public class LeftoverScannerEngine
             .Where(p => !string.IsNullOrWhiteSpace(p))
             .Distinct(StringComparer.OrdinalIgnoreCase);
 
-        foreach (var root in scope >= ScanScope.Deep ? searchRoots : Enumerable.Empty<string>())
+        foreach (var root in scope >= ScanScope.Extended ? searchRoots : Enumerable.Empty<string>())
         {
             if (!string.IsNullOrEmpty(cleanPub) && !string.IsNullOrEmpty(cleanName))
             {
@@ -280,7 +280,7 @@ public class LeftoverScannerEngine
         }
 
         // 5. Registry leftovers by publisher/name patterns.
-        var hives = (scope >= ScanScope.Deep
+        var hives = (scope >= ScanScope.Extended
             ? new[]
             {
                 (Hive: RegistryHive.CurrentUser, View: RegistryView.Default, SoftwareRoot: "Software"),
