@@ -490,7 +490,7 @@ namespace Synolin.Uninstaller.ViewModels
                 // The process runner is awaited until the uninstaller exits or times out.
                 // VerifyExitAsync then decides success from the exit code and from the registry
                 // entry disappearing.
-                var result = await _processRunner.RunAsync(command.FileName, command.Arguments, true);
+                var result = await _processRunner.RunAsync(command.FileName, command.Arguments, true, -1);
                 if (!await VerifyExitAsync(program, result, program.IsWindowsInstaller))
                     return false;
 
@@ -612,7 +612,7 @@ namespace Synolin.Uninstaller.ViewModels
                 // be verified, the list is reloaded and cleanup is skipped entirely.
                 if (input.RunEmbeddedUninstaller && !string.IsNullOrWhiteSpace(input.EmbeddedUninstallerPath))
                 {
-                    var result = await _processRunner.RunAsync(input.EmbeddedUninstallerPath, string.Empty, true);
+                    var result = await _processRunner.RunAsync(input.EmbeddedUninstallerPath, string.Empty, true, -1);
                     if (!await VerifyExitAsync(targetProgram, result, false))
                     {
                         await ReloadInventoryAsync();
