@@ -1,6 +1,7 @@
 /*
  * Creates a System Restore point through PowerShell's Checkpoint-Computer and reports whether the
- * command succeeded. The description is passed inside a single-quoted literal.
+ * command succeeded; a warning, such as a point refused within 24 h of another, counts as a
+ * failure. The description is passed inside a single-quoted literal.
  */
 namespace Synolin.Uninstaller.Infrastructure;
 
@@ -10,7 +11,7 @@ public class SystemRestoreManager : ISystemRestoreManager
 
     public async Task<bool> CreateRestorePointAsync(string description)
     {
-        var script = "$ErrorActionPreference = 'Stop'; " +
+        var script = "$ErrorActionPreference = 'Stop'; $WarningPreference = 'Stop'; " +
                      $"Checkpoint-Computer -Description '{description.Replace("'", "''")}' -RestorePointType MODIFY_SETTINGS";
         var encodedCommand = Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(script));
         var result = await _processRunner.RunAsync(
