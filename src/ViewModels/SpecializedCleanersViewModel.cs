@@ -590,6 +590,10 @@ public partial class SpecializedCleanersViewModel : ObservableObject
                 finally { app.IsBusy = false; }
                 ScanProgress = (index + 1) * 100 / Apps.Count;
             }
+            // Installed programs' own icons replace the bundled logos; the lookup runs off the UI thread.
+            var icons = await Task.Run(ProductIcons.Installed);
+            foreach (var app in Apps)
+                app.SetProductIcon(icons.GetValueOrDefault(app.AppType));
             _scannedOnce = true;
             _setStatus("Kiểm tra hoàn tất");
         }
