@@ -45,12 +45,12 @@ internal class RegisteredProductCleaner(
 
     /// <summary>
     /// Returns null unless the entry is a non-system-component under HKLM whose name maps to a
-    /// known target. Each later check can also reject the entry.
+    /// known target or that was matched to one. Each later check can also reject the entry.
     /// </summary>
     internal static ParsedUninstallCommand? InteractiveCommand(InstalledProgram program)
     {
         if (program.IsSystemComponent ||
-            ProductIdentity.Registered(program.DisplayName) == null ||
+            ProductIdentity.Registered(program.DisplayName) == null && program.MatchedTargetApp == null ||
             program.RegistryHive != Microsoft.Win32.RegistryHive.LocalMachine)
             return null;
         ParsedUninstallCommand? command = UninstallCommandParser.Parse(

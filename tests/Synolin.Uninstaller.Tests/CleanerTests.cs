@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using Synolin.Uninstaller.Domain;
 using Synolin.Uninstaller.Domain.Cleaners;
 using Synolin.Uninstaller.Domain.DeepScan;
+using Synolin.Uninstaller.Domain.Models;
 using Synolin.Uninstaller.Infrastructure;
 
 namespace Synolin.Uninstaller.Tests;
@@ -78,5 +79,20 @@ public class CleanerTests
         Assert.Contains("sc.exe delete \"HipsDaemon\"", runner.Runs);
         Assert.Empty(files.Paths);
         Assert.DoesNotContain(@"CurrentUser\Software\Huorong", registry.Keys);
+    }
+
+    [Fact]
+    public void MatchedAntivirusEntriesKeepTheirOwnUninstaller()
+    {
+        var uninstaller = Path.Combine(Path.GetTempPath(), "Huorong", "unins000.exe");
+        string? Command(RegistryHive hive, TargetApp? matched, string file) => RegisteredProductCleaner.InteractiveCommand(new InstalledProgram
+        {
+            DisplayName = "Huorong Internet Security", UninstallString = $"\"{file}\"", RegistryHive = hive, MatchedTargetApp = matched
+        })?.FileName;
+
+        Assert.Equal(uninstaller, Command(RegistryHive.LocalMachine, TargetApp.Huorong, uninstaller));
+        Assert.Null(Command(RegistryHive.LocalMachine, null, uninstaller));
+        Assert.Null(Command(RegistryHive.CurrentUser, TargetApp.Huorong, uninstaller));
+        Assert.Null(Command(RegistryHive.LocalMachine, TargetApp.Huorong, Path.Combine(Path.GetTempPath(), "setup.exe")));
     }
 }
