@@ -487,7 +487,7 @@ namespace Synolin.Uninstaller.ViewModels
             try
             {
                 _setStatus($"Đang chạy trình gỡ {target.DisplayName}…");
-                // The process runner is awaited until the uninstaller exits or times out.
+                // The process runner is awaited until the uninstaller exits, with no time limit.
                 // VerifyExitAsync then decides success from the exit code and from the registry
                 // entry disappearing.
                 var result = await _processRunner.RunAsync(command.FileName, command.Arguments, true, -1);
