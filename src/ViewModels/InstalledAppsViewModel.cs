@@ -781,15 +781,19 @@ namespace Synolin.Uninstaller.ViewModels
         }
 
         [RelayCommand]
-        private void ShowInstallLogs(InstalledProgramItemViewModel item)
+        private void ShowInstallLogs(InstalledProgramItemViewModel? item)
         {
+            if (item is null)
+                return;
             var window = new Views.Dialogs.InstallTraceWindow(item.Program.Id) { Owner = Application.Current.MainWindow };
             window.ShowDialog();
         }
 
         [RelayCommand]
-        private void ShowProgramInfo(InstalledProgramItemViewModel item)
+        private void ShowProgramInfo(InstalledProgramItemViewModel? item)
         {
+            if (item is null)
+                return;
             var program = item.Program;
             _dialogService.ShowInfo(item.DisplayName, string.Join(Environment.NewLine,
                 $"Nhà phát hành: {program.Publisher}", $"Phiên bản: {program.DisplayVersion}",

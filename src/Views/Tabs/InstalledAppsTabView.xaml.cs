@@ -61,6 +61,7 @@ public partial class InstalledAppsTabView : UserControl
         // changed.
         AppList.AddHandler(System.Windows.Controls.Primitives.Thumb.DragCompletedEvent, new System.Windows.Controls.Primitives.DragCompletedEventHandler((_, _) => _dirty = true), true);
         Unloaded += (_, _) => SaveSettings();
+        Dispatcher.ShutdownStarted += (_, _) => SaveSettings();
         ApplyLayout();
     }
 
