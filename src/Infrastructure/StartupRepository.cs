@@ -85,9 +85,10 @@ public class StartupRepository
                 continue;
             }
 
-            // Approval is looked up under the same value name and view as the Run value; if none
-            // exists, null is passed to the parser.
-            byte[]? approvalBytes = _registryManager.GetBinaryValue(hive, approvalSubKey, name, view);
+            // Approval is looked up under the same value name, always in the 64-bit view, where
+            // the Run32 approvals of 32-bit entries live too; if none exists, null is passed to
+            // the parser.
+            byte[]? approvalBytes = _registryManager.GetBinaryValue(hive, approvalSubKey, name, RegistryView.Registry64);
             string exePath = SafePathPolicy.ExtractExecutablePathFromCommand(command, allowBarePathWithSpaces: false) ?? string.Empty;
 
             list.Add(new StartupEntry
@@ -178,7 +179,7 @@ public class StartupRepository
                 entry.ApprovalSubKey,
                 entry.ApprovalValueName,
                 data,
-                entry.RegistryViewKind);
+                RegistryView.Registry64);
             // If building or writing throws, IsEnabled keeps its old value and false is returned.
             entry.IsEnabled = enable;
             return true;
@@ -216,7 +217,7 @@ public class StartupRepository
                 entry.RegistryHive,
                 entry.ApprovalSubKey,
                 entry.ApprovalValueName,
-                entry.RegistryViewKind);
+                RegistryView.Registry64);
 
             return removed;
         }

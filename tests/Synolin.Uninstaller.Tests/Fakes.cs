@@ -3,20 +3,23 @@ using Synolin.Uninstaller.Infrastructure;
 
 namespace Synolin.Uninstaller.Tests;
 
-/// <summary>Registry keys kept as "hive\subkey" strings; values are not modelled.</summary>
+/// <summary>Registry keys kept as "hive\subkey" strings; values as "hive\subkey|view|name".</summary>
 sealed class FakeRegistry : IRegistryManager
 {
     public readonly HashSet<string> Keys = new(StringComparer.OrdinalIgnoreCase);
+    public readonly Dictionary<string, object> Values = new(StringComparer.OrdinalIgnoreCase);
+    public static string At(RegistryHive hive, string subKey, RegistryView view) => $"{hive}\\{subKey}|{view}|";
     public bool KeyExists(RegistryHive hive, string subKey, RegistryView view = RegistryView.Default) => Keys.Contains($"{hive}\\{subKey}");
-    public object? GetValue(RegistryHive hive, string subKey, string valueName, RegistryView view = RegistryView.Default) => null;
-    public byte[]? GetBinaryValue(RegistryHive hive, string subKey, string valueName, RegistryView view = RegistryView.Default) => null;
+    public object? GetValue(RegistryHive hive, string subKey, string valueName, RegistryView view = RegistryView.Default) => Values.GetValueOrDefault(At(hive, subKey, view) + valueName);
+    public byte[]? GetBinaryValue(RegistryHive hive, string subKey, string valueName, RegistryView view = RegistryView.Default) => GetValue(hive, subKey, valueName, view) as byte[];
     public string[] GetSubKeyNames(RegistryHive hive, string subKey, RegistryView view = RegistryView.Default) => [];
-    public string[] GetValueNames(RegistryHive hive, string subKey, RegistryView view = RegistryView.Default) => [];
+    public string[] GetValueNames(RegistryHive hive, string subKey, RegistryView view = RegistryView.Default) =>
+        [.. Values.Keys.Where(k => k.StartsWith(At(hive, subKey, view), StringComparison.OrdinalIgnoreCase)).Select(k => k[At(hive, subKey, view).Length..])];
     public bool DeleteKeyTree(RegistryHive hive, string subKey, RegistryView view = RegistryView.Default) => Keys.Remove($"{hive}\\{subKey}");
     public bool DeleteValue(RegistryHive hive, string subKey, string valueName, RegistryView view = RegistryView.Default) => false;
     public void SetDword(RegistryHive hive, string subKey, string valueName, int value, RegistryView view = RegistryView.Default) { }
     public void SetString(RegistryHive hive, string subKey, string valueName, string value, RegistryView view = RegistryView.Default) { }
-    public void SetBinaryValue(RegistryHive hive, string subKey, string valueName, byte[] value, RegistryView view = RegistryView.Default) { }
+    public void SetBinaryValue(RegistryHive hive, string subKey, string valueName, byte[] value, RegistryView view = RegistryView.Default) => Values[At(hive, subKey, view) + valueName] = value;
     public bool ExportKey(string keyPath, string exportFilePath, RegistryView view = RegistryView.Default) => false;
 }
 

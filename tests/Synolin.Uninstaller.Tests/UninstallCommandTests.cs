@@ -1,6 +1,8 @@
+using Microsoft.Win32;
 using Synolin.Uninstaller.Domain.Models;
 using Synolin.Uninstaller.Domain.Startup;
 using Synolin.Uninstaller.Domain.Uninstall;
+using Synolin.Uninstaller.Infrastructure;
 
 namespace Synolin.Uninstaller.Tests;
 
@@ -43,5 +45,21 @@ public class UninstallCommandTests
         var off = StartupApprovalParser.BuildApprovalBytes(false, new DateTime(2026, 1, 2, 0, 0, 0, DateTimeKind.Utc));
         Assert.False(StartupApprovalParser.IsEnabled(off));
         Assert.Equal(new DateTime(2026, 1, 2, 0, 0, 0, DateTimeKind.Utc).ToFileTimeUtc(), BitConverter.ToInt64(off, 4));
+    }
+
+    [Fact]
+    public void StartupToggleUsesTheNativeApprovalKeyFor32BitEntries()
+    {
+        const string run = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+        const string approved = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run32";
+        var registry = new FakeRegistry();
+        registry.Values[FakeRegistry.At(RegistryHive.LocalMachine, run, RegistryView.Registry32) + "Updater"] = @"""C:\Abcd\upd.exe"" /bg";
+        registry.SetBinaryValue(RegistryHive.LocalMachine, approved, "Updater", StartupApprovalParser.BuildApprovalBytes(false, DateTime.UtcNow), RegistryView.Registry64);
+        var repository = new StartupRepository(registry, new FakeFiles());
+
+        var entry = Assert.Single(repository.LoadAll());
+        Assert.Equal((StartupSourceKind.RegistryLocalMachine32, false), (entry.SourceKind, entry.IsEnabled));
+        Assert.True(repository.SetEnabled(entry, true));
+        Assert.True(Assert.Single(repository.LoadAll()).IsEnabled);
     }
 }
