@@ -612,16 +612,16 @@ public class WpsCleaner : IAppCleaner
                     .Select(v => disallowKey.GetValue(v)?.ToString() ?? string.Empty)
                     .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-                // Finds the first unused numeric value name. With values 1 and 2 present and none
-                // of the indicators listed, nextIndex becomes 3 and the new entries are written as
-                // 3, 4 and 5.
+                // Each new entry takes the next unused numeric value name, so gaps are filled and
+                // existing values are never overwritten. With values 1 and 3 present and none of
+                // the indicators listed, the new entries are written as 2, 4 and 5.
                 var nextIndex = 1;
-                while (disallowKey.GetValue(nextIndex.ToString()) != null) nextIndex++;
 
                 foreach (var ind in indicators)
                 {
                     if (!existing.Contains(ind))
                     {
+                        while (disallowKey.GetValue(nextIndex.ToString()) != null) nextIndex++;
                         disallowKey.SetValue(nextIndex.ToString(), ind, RegistryValueKind.String);
                         logger.Report($"Đã chặn: {ind}");
                         nextIndex++;
