@@ -119,7 +119,12 @@ public class FileSystemManager : IFileSystemManager
     {
         try
         {
-            // Returns the Win32 result; false means the request was not registered.
+            // A folder is deleted at restart only when empty, so its contents are queued first,
+            // deepest entries before their parents. Returns the Win32 result for the path itself;
+            // false means the request was not registered.
+            if (Directory.Exists(path))
+                foreach (var entry in Directory.EnumerateFileSystemEntries(path, "*", SearchOption.AllDirectories).Reverse())
+                    MoveFileEx(entry, null, MOVEFILE_DELAY_UNTIL_REBOOT);
             return MoveFileEx(path, null, MOVEFILE_DELAY_UNTIL_REBOOT);
         }
         catch

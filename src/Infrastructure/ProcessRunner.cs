@@ -42,6 +42,8 @@ public class ProcessRunner : IProcessRunner
         {
             using var process = new Process { StartInfo = startInfo };
             process.Start();
+            // Cancelling the token ends the whole process tree, as a timeout does.
+            using var cancelKill = ct.Register(() => { try { process.Kill(true); } catch { } });
 
             string output = string.Empty;
             string error = string.Empty;
@@ -95,8 +97,8 @@ public class ProcessRunner : IProcessRunner
         }
         catch (Exception ex)
         {
-            // Any other failure, such as a missing executable or a cancelled token, becomes exit
-            // code -1 with the exception message.
+            // Any other failure, such as a missing executable or a cancelled token (whose child
+            // has been killed), becomes exit code -1 with the exception message.
             return new ProcessResult(-1, string.Empty, ex.Message, false);
         }
     }
@@ -123,6 +125,7 @@ public class ProcessRunner : IProcessRunner
                         killed++;
                     }
                     catch { }
+                    finally { p.Dispose(); }
                 }
             }
             catch { }

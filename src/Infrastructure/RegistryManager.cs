@@ -168,9 +168,13 @@ public class RegistryManager : IRegistryManager
                 si.ArgumentList.Add(view == RegistryView.Registry32 ? "/reg:32" : "/reg:64");
 
             using var process = Process.Start(si);
-            // If the 10 s wait ends before exit, reading ExitCode throws and the catch returns
-            // false. A null process also compares unequal to 0.
-            process?.WaitForExit(10000);
+            // If the 10 s wait ends before exit, the export is killed, so it stops writing the
+            // file, and false is returned. A null process also compares unequal to 0.
+            if (process?.WaitForExit(10000) == false)
+            {
+                process.Kill(true);
+                return false;
+            }
             return process?.ExitCode == 0;
         }
         catch { return false; }

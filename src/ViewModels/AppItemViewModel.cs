@@ -69,7 +69,7 @@ public partial class AppItemViewModel(IAppCleaner cleaner) : ObservableObject
         this.SetProperty(ref this._icon, source ?? ProductIcons.Bundled(this.AppType), nameof(Icon));
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(FolderCount), nameof(RegistryCount), nameof(ServiceCount), nameof(HasTraces),
+    [NotifyPropertyChangedFor(nameof(FolderCount), nameof(RegistryCount), nameof(ServiceCount), nameof(HasTraces), nameof(CanClean),
         nameof(HasOfficialUninstaller), nameof(HasUninstallerLabel), nameof(UninstallerPath), nameof(TraceSummary),
         nameof(IsNeedsAction), nameof(IsClean), nameof(StatusLabel), nameof(CanMark), nameof(UninstallLabel), nameof(ProfileLabel), nameof(HasProfiles))]
     private DetectionResult? _detectionResult;

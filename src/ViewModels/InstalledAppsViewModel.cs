@@ -199,11 +199,11 @@ namespace Synolin.Uninstaller.ViewModels
             if (obj is not InstalledProgramItemViewModel program)
                 return false;
 
-            // The three filters use plain string equality, so they are case-sensitive, while
-            // Options removes duplicates without regard to case; all three filters and the search
-            // text must match for an item to show.
-            var matchesDrive = DriveFilter is null or AnyDrive || program.Drive == DriveFilter;
-            var matchesPublisher = PublisherFilter is null or AnyPublisher || program.Publisher == PublisherFilter;
+            // Options removes duplicates without regard to case, so the drive and publisher
+            // filters also ignore case and cover every spelling they stand for; all three filters
+            // and the search text must match for an item to show.
+            var matchesDrive = DriveFilter is null or AnyDrive || string.Equals(program.Drive, DriveFilter, StringComparison.OrdinalIgnoreCase);
+            var matchesPublisher = PublisherFilter is null or AnyPublisher || string.Equals(program.Publisher, PublisherFilter, StringComparison.OrdinalIgnoreCase);
             var matchesArchitecture = ArchitectureFilter is null or AnyArchitecture || program.Architecture == ArchitectureFilter;
             return matchesDrive && matchesPublisher && matchesArchitecture && program.SearchKey.Contains(_query, StringComparison.Ordinal);
         }

@@ -243,6 +243,7 @@ public partial class StartupManagerViewModel : ObservableObject
             // The toggled row may no longer match the status filter. For example, disabling a row
             // under the Enabled filter hides it.
             FilteredItems.Refresh();
+            OnPropertyChanged(nameof(IsEmpty));
             _log((target ? "Đã bật" : "Đã tắt") + " mục khởi động: " + item.Name);
         }
         else

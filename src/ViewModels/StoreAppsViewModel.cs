@@ -252,7 +252,7 @@ public partial class StoreAppsViewModel : ObservableObject
             // All collected leftovers are offered in a single dialog once the whole batch has
             // finished.
             await ReviewPackageDataAsync(residuals);
-            if (SelectedItem is null) SelectedItem = Items.FirstOrDefault();
+            if (SelectedItem is null) SelectedItem = FilteredItems.OfType<StorePackageItemViewModel>().FirstOrDefault();
             OnPropertyChanged(nameof(TotalCount));
             NotifySelectionChanged();
             OnPropertyChanged(nameof(IsEmpty));
