@@ -1,9 +1,6 @@
 /*
  * Filter choices for three lists; All comes first in each, so it is every enum's default value.
  */
-using System.Runtime.CompilerServices;
-
-
 namespace Synolin.Uninstaller.ViewModels;
 
 public enum StoreFilterMode { All, ThirdParty, Microsoft }
