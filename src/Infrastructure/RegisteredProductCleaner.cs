@@ -15,12 +15,12 @@ namespace Synolin.Uninstaller.Infrastructure;
 internal class RegisteredProductCleaner(
     TargetApp type, string title, IProcessRunner runner) : IAppCleaner
 {
-    private readonly TargetApp mk = type;
-    private readonly string ml = title;
-    private readonly IProcessRunner mm = runner;
+    private readonly TargetApp _appType = type;
+    private readonly string _title = title;
+    private readonly IProcessRunner _runner = runner;
 
-    public TargetApp AppType => mk;
-    public string DisplayName => ml;
+    public TargetApp AppType => _appType;
+    public string DisplayName => _title;
     public string Description => "Gỡ bằng trình gỡ đã đăng ký với Windows";
     public bool SupportsOfficialUninstall => true;
     public bool SupportsPreventReinstall => false;
@@ -35,8 +35,8 @@ internal class RegisteredProductCleaner(
     {
         IEnumerable<InstalledProgram> rows = new InstalledProgramsRepository()
             .LoadAll(includeSystem: true)
-            .Where(p => !p.IsSystemComponent && ProductIdentity.Registered(p.DisplayName) == mk);
-        if (mk == TargetApp.CocCoc)
+            .Where(p => !p.IsSystemComponent && ProductIdentity.Registered(p.DisplayName) == _appType);
+        if (_appType == TargetApp.CocCoc)
             rows = rows.Concat(CocCocInventory.LegacyRegistrations());
         return rows
             .DistinctBy(p => p.RegistryKeyPath, StringComparer.OrdinalIgnoreCase)
@@ -113,7 +113,7 @@ internal class RegisteredProductCleaner(
         CancellationToken ct = default) => Task.Run(() =>
     {
         InstalledProgram[] rows = Inventory();
-        var result = new DetectionResult { App = mk };
+        var result = new DetectionResult { App = _appType };
         if (rows.Length == 0) return result;
         result.Status = DetectionStatus.Installed;
         result.Registrations.AddRange(
@@ -146,11 +146,11 @@ internal class RegisteredProductCleaner(
         if (command == null || !await Task.Run(() =>
                 WindowsFileTrust.IsTrusted(command.FileName), ct))
         {
-            logger.Report($"Không tìm thấy trình gỡ hợp lệ cho {ml}. Hãy quét lại.");
+            logger.Report($"Không tìm thấy trình gỡ hợp lệ cho {_title}. Hãy quét lại.");
             return false;
         }
 
-        ProcessResult result = await mm.RunAsync(
+        ProcessResult result = await _runner.RunAsync(
             command.FileName, command.Arguments, true, -1, ct);
         // A nonzero exit or a timeout is classified with the installer kind and reported, and the
         // method returns false without verifying.
@@ -164,7 +164,7 @@ internal class RegisteredProductCleaner(
                 RemovalState.TimedOut => "Đã hết thời gian chờ",
                 _ => $"Lỗi {result.ExitCode} · {result.Error}"
             };
-            logger.Report($"{ml} · {status}");
+            logger.Report($"{_title} · {status}");
             return false;
         }
 

@@ -41,4 +41,4 @@ public class LeftoverItem
         LeftoverKind.ScheduledTask => "Tác vụ lịch trình",
         _ => "Khác"
     };
-};
+}
